@@ -15,7 +15,7 @@ namespace DCS_Sender_WEBAPI
             
             string strError = "";
             Int64 lngRet = 0;
-            string connectionString = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+            string connectionString = Properties.Settings.Default.ICSDB.ToString();
             try
             {
                 using (SqlConnection cn = new SqlConnection(connectionString))
@@ -90,7 +90,7 @@ namespace DCS_Sender_WEBAPI
 
         public DataTable GetProvince()
         {
-            string connectionString  = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+            string connectionString  = Properties.Settings.Default.ICSDB.ToString();
             try
             {
                 using (SqlConnection cn = new SqlConnection(connectionString))
@@ -123,7 +123,7 @@ namespace DCS_Sender_WEBAPI
         {
             try
             {
-                string connectionString = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+                string connectionString = Properties.Settings.Default.ICSDB.ToString();
                 using (SqlConnection cn = new SqlConnection(connectionString))
                 {
                     cn.Open();
@@ -161,7 +161,7 @@ namespace DCS_Sender_WEBAPI
         {
             try
             {
-                string connectionString = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+                string connectionString = Properties.Settings.Default.ICSDB.ToString();
                 using (SqlConnection cn = new SqlConnection(connectionString))
                 {
                     cn.Open();
@@ -200,7 +200,7 @@ namespace DCS_Sender_WEBAPI
         {
             try
             {
-                string connectionString = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+                string connectionString = Properties.Settings.Default.ICSDB.ToString();
                 using (SqlConnection cn = new SqlConnection(connectionString))
                 {
                     cn.Open();
@@ -252,7 +252,7 @@ namespace DCS_Sender_WEBAPI
         {
             try
             {
-                string connectionString = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+                string connectionString = Properties.Settings.Default.ICSDB.ToString();
                 using (SqlConnection cn = new SqlConnection(connectionString))
                 {
                     cn.Open();
@@ -289,7 +289,7 @@ namespace DCS_Sender_WEBAPI
         {
             try
             {
-                string connectionString = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+                string connectionString = Properties.Settings.Default.ICSDB.ToString();
                 using (SqlConnection cn = new SqlConnection(connectionString))
                 {
                     cn.Open();
@@ -331,7 +331,7 @@ string fk_ParameterID,float MinVariablity,float StandardDeviation,float MaxVaria
         {
             try
             {
-                string connectionString = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+                string connectionString = Properties.Settings.Default.ICSDB.ToString();
                 using (SqlConnection cn = new SqlConnection(connectionString))
                 {
                     cn.Open();
@@ -399,7 +399,7 @@ string fk_ParameterID,float MinVariablity,float StandardDeviation,float MaxVaria
         {
             try
             {
-                string connectionString = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+                string connectionString = Properties.Settings.Default.ICSDB.ToString();
                 using (SqlConnection cn = new SqlConnection(connectionString))
                 {
                     cn.Open();
@@ -445,7 +445,7 @@ string fk_ParameterID,float MinVariablity,float StandardDeviation,float MaxVaria
         {
             try
             {
-                string connectionString = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+                string connectionString = Properties.Settings.Default.ICSDB.ToString();
                 using (SqlConnection cn = new SqlConnection(connectionString))
                 {
                     cn.Open();
@@ -492,7 +492,7 @@ string fk_ParameterID,float MinVariablity,float StandardDeviation,float MaxVaria
         {
             try
             {
-                string connectionString = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+                string connectionString = Properties.Settings.Default.ICSDB.ToString();
                 using (SqlConnection cn = new SqlConnection(connectionString))
                 {
                     cn.Open();
@@ -527,7 +527,7 @@ string fk_ParameterID,float MinVariablity,float StandardDeviation,float MaxVaria
         {
             try
             {
-                string connectionString = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+                string connectionString = Properties.Settings.Default.ICSDB.ToString();
                 using (SqlConnection cn = new SqlConnection(connectionString))
                 {
                     cn.Open();
@@ -561,7 +561,7 @@ string fk_ParameterID,float MinVariablity,float StandardDeviation,float MaxVaria
 
         public DataTable GetLastMetaDataForUpdating(string Provinceid)
         {
-            string connectionString = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+            string connectionString = Properties.Settings.Default.ICSDB.ToString();
             WriteLogS("ICSDB");
             try
             {
@@ -595,7 +595,7 @@ string fk_ParameterID,float MinVariablity,float StandardDeviation,float MaxVaria
         }
         public DataTable GetSensors(string wmoCode)
         {
-            string connectionString = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+            string connectionString = Properties.Settings.Default.ICSDB.ToString();
             try
             {
                 using (SqlConnection cn = new SqlConnection(connectionString))
@@ -628,7 +628,7 @@ string fk_ParameterID,float MinVariablity,float StandardDeviation,float MaxVaria
         }
         public DataTable GettblStations_ByWMOCode_Versions(string wmoCode)
         {
-            string connectionString = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+            string connectionString = Properties.Settings.Default.ICSDB.ToString();
             try
             {
                 using (SqlConnection cn = new SqlConnection(connectionString))
@@ -660,7 +660,7 @@ string fk_ParameterID,float MinVariablity,float StandardDeviation,float MaxVaria
         }
         public DataTable GettblReports_ByWMOCode(string wmoCode)
         {
-            string connectionString = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+            string connectionString = Properties.Settings.Default.ICSDB.ToString();
             try
             {
                 using (SqlConnection cn = new SqlConnection(connectionString))
@@ -673,7 +673,7 @@ string fk_ParameterID,float MinVariablity,float StandardDeviation,float MaxVaria
                         cmd.Parameters.AddWithValue("@Today", System.DateTime.Now);
                         try
                         {
-                            cmd.Parameters.AddWithValue("@DaysAgo", DCS_Sender_WEBAPI.Properties.Settings.Default.SENDREPORTDAYSAGO.ToString());
+                            cmd.Parameters.AddWithValue("@DaysAgo", Properties.Settings.Default.SENDREPORTDAYSAGO.ToString());
                         }
                         catch(Exception ex)
                         {
@@ -722,7 +722,7 @@ string fk_ParameterID,float MinVariablity,float StandardDeviation,float MaxVaria
         }
         public DataTable usp_tblSamplings_DateTime_web(string wmoCode,string lastDT)
         {
-            string connectionString = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+            string connectionString = Properties.Settings.Default.ICSDB.ToString();
             try
             {
                 using (SqlConnection cn = new SqlConnection(connectionString))
@@ -758,7 +758,7 @@ string fk_ParameterID,float MinVariablity,float StandardDeviation,float MaxVaria
 
         public Int64 tblReports_Update_Sendingtoswitch_web(decimal ReportID,string result)
         {
-            string connectionString = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+            string connectionString = Properties.Settings.Default.ICSDB.ToString();
             try
             {
                 using (SqlConnection cn = new SqlConnection(connectionString))
@@ -794,7 +794,7 @@ string fk_ParameterID,float MinVariablity,float StandardDeviation,float MaxVaria
         }
         public DataTable GetLastSensors(string wmoCode)
         {
-            string connectionString = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+            string connectionString = Properties.Settings.Default.ICSDB.ToString();
             try
             {
                 using (SqlConnection cn = new SqlConnection(connectionString))
@@ -826,7 +826,7 @@ string fk_ParameterID,float MinVariablity,float StandardDeviation,float MaxVaria
         }
         public DataTable GettblStations_ByWMOCode_ForWeb(string wmoCode)
         {
-            string connectionString = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+            string connectionString = Properties.Settings.Default.ICSDB.ToString();
             try
             {
                 using (SqlConnection cn = new SqlConnection(connectionString))
@@ -861,7 +861,7 @@ string fk_ParameterID,float MinVariablity,float StandardDeviation,float MaxVaria
         async public Task<string> GetLastLogDateTime(string wmoCode)
         {
 
-            string connectionString = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+            string connectionString = Properties.Settings.Default.ICSDB.ToString();
             try
             {
                 using (SqlConnection cn = new SqlConnection(connectionString))
@@ -891,7 +891,7 @@ string fk_ParameterID,float MinVariablity,float StandardDeviation,float MaxVaria
         }
         public DataTable GetStations_By_ProvinceID(string provinceid)
         {
-            string connectionString = DCS_Sender_WEBAPI.Properties.Settings.Default.ICSDB.ToString();
+            string connectionString = Properties.Settings.Default.ICSDB.ToString();
             try
             {
                 using (SqlConnection cn = new SqlConnection(connectionString))
