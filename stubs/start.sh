@@ -1,8 +1,8 @@
 #!/usr/bin/env bash
 # Installs what is missing (Mono, PostgreSQL), starts PostgreSQL, recreates the ICSDB
-# database from src/ICSDB.sql and starts the stand-in for SQL Server in the background
-# on 127.0.0.1:1433. The ids of the stand-ins it starts go to stubs/pids; a later run
-# stops those first.
+# database from src/ICSDB.sql and starts the stand-ins in the background: SQL Server's
+# on 127.0.0.1:1433, the central web API's on http://127.0.0.1:5080/api/DCS/.
+# The ids of the stand-ins it starts go to stubs/pids; a later run stops those first.
 set -e
 cd "$(dirname "$0")/.."
 export DEBIAN_FRONTEND=noninteractive
@@ -31,12 +31,17 @@ SQL
 PGPASSWORD=dcs psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -U dcs -d ICSDB -f src/ICSDB.sql
 
 dotnet build -v q -nologo stubs/SqlServer
+dotnet build -v q -nologo stubs/CenterWebApi
 nohup dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll \
   "Host=127.0.0.1;Username=dcs;Password=dcs;Database=ICSDB" > stubs/SqlServer.log 2>&1 &
+echo $! >> stubs/pids
+nohup dotnet stubs/CenterWebApi/bin/Debug/net10.0/CenterWebApi.dll \
+  http://127.0.0.1:5080/api/DCS/ stubs/CenterWebApi/data > stubs/CenterWebApi.log 2>&1 &
 echo $! >> stubs/pids
 wait_for() {
   for i in $(seq 100); do (echo > "/dev/tcp/127.0.0.1/$1") 2>/dev/null && return; sleep 0.2; done
   echo "nothing listens on port $1" >&2; exit 1
 }
 wait_for 1433
-echo "stand-ins started: $(cat stubs/pids)"
+wait_for 5080
+echo "stand-ins started:" $(cat stubs/pids)

@@ -1,23 +1,24 @@
 using System;
 using System.IO;
+using Microsoft.Win32;
 using Xunit;
 
 namespace DCS_Sender_WEBAPI.Tests
 {
     public class ServiceTests
     {
-        class TestService : DCS_Sender_WEBAPI
+        internal class TestService : DCS_Sender_WEBAPI
         {
             public void RunOnStart() { OnStart(new string[0]); }
             public void RunOnStop() { OnStop(); }
         }
 
-        static string LogPath()
+        internal static string LogPath()
         {
             return Path.Combine(@"c:\test\", "DCS_Sender_WEBAPI" + DateTime.Now.ToString("yyyyMMdd") + ".txt");
         }
 
-        static string LogSince(long offset)
+        internal static string LogSince(long offset)
         {
             string all = File.ReadAllText(LogPath());
             return all.Substring((int)Math.Min(offset, all.Length));
@@ -39,6 +40,19 @@ namespace DCS_Sender_WEBAPI.Tests
             Assert.Contains("url=http://127.0.0.1:5080/api/DCS/\r\n", log);
             Assert.Contains("DCS_Sender_WEBAPI Stop.\r\n", log);
             Assert.True(log.IndexOf("Start version") < log.IndexOf("Stop."));
+        }
+
+        [Fact]
+        public void GetRegKey_ReadsLocalMachineValue_EmptyWhenAbsent()
+        {
+            var service = new DCS_Sender_WEBAPI();
+            var db = new DataBase();
+            Registry.LocalMachine.CreateSubKey(service.regAdd).SetValue("TestValue", "abc");
+
+            Assert.Equal("abc", service.GetRegKey(service.regAdd, "TestValue"));
+            Assert.Equal("abc", db.GetRegKey(service.regAdd, "TestValue"));
+            Assert.Equal("", service.GetRegKey(service.regAdd, "MissingValue"));
+            Assert.Equal("", db.GetRegKey(service.regAdd + @"\Missing", "TestValue"));
         }
     }
 }

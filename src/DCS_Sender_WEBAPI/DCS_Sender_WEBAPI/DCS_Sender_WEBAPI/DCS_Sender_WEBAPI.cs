@@ -1148,7 +1148,7 @@ namespace DCS_Sender_WEBAPI
                             }
                             _databaseService = new DataBase();
 
-                            long res = _databaseService.UpdateOrInsertProcedure(Procedure, Result, MSGType, DateModified);
+                            long res = _databaseService.UpdateOrInsertProcedure(Procedure, MSGType, Result, DateModified);
                             if (res == 0)
                                 WriteLogS("UpdateOrInsertProcedure Successfully " + Procedure);
                             else
