@@ -55,7 +55,7 @@ async Task Serve(TcpClient client)
             }
         }
     }
-    catch (Exception e) when (e is not OutOfMemoryException)
+    catch (Exception e)
     {
         Console.Error.WriteLine(e.Message);
     }
