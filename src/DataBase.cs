@@ -83,7 +83,8 @@ namespace DCS_Sender_WEBAPI
             }
             catch (Exception ex)
             {
-                return 3;
+                WriteLogS("usp_tblSamplings_Insert_For_Center" + ex.Message);
+                return -3;
             }
         }
 
@@ -134,7 +135,7 @@ namespace DCS_Sender_WEBAPI
                         cmd.Parameters.AddWithValue("@ProvinceName", provincename.Replace("\\", ""));
                         cmd.Parameters.AddWithValue("@ProvinceCode", provincecode.Replace("\\", ""));
                         cmd.Parameters.AddWithValue("@ServerIP", ServerIP.Replace("\\", ""));
-                        cmd.Parameters.AddWithValue("@Comments", Comments.Replace("\\", ""));
+                        cmd.Parameters.AddWithValue("@Comments", Comments.Replace("\\\\r\\\\n", "\r\n").Replace("\\", ""));
                         WriteLogS("Comments" + Comments);
                         if (DateModified.Contains("null"))
                         {

@@ -1,5 +1,7 @@
 using System;
+using System.Configuration;
 using System.Data;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
@@ -45,7 +47,7 @@ namespace DCS_Sender_WEBAPI.Tests
         }
 
         [Fact]
-        public async Task Samplings_RowsWithoutValueSkipped_RefusedRowFails_EmptyStationGivesNull()
+        public async Task Samplings_RowsWithoutValueSkipped_RefusedRowFails_NoDatabaseFails_EmptyStationGivesNull()
         {
             Assert.Equal(1, await db.insert_into_tblSamplings(Samplings(
                 new[] { "2026-12-10 09:00:00", "", "1" },
@@ -56,6 +58,23 @@ namespace DCS_Sender_WEBAPI.Tests
             Assert.Equal(-1, await db.insert_into_tblSamplings(Samplings(
                 new[] { "2026-12-10 09:00:00", "2.5", "not a sensor" }), "40711"));
             Assert.Null(await db.GetLastLogDateTime("40799"));
+
+            var settings = (ApplicationSettingsBase)typeof(DataBase).Assembly
+                .GetType("DCS_Sender_WEBAPI.Properties.Settings").GetProperty("Default").GetValue(null);
+            string icsdb = (string)settings["ICSDB"];
+            long before = File.Exists(ServiceTests.LogPath()) ? new FileInfo(ServiceTests.LogPath()).Length : 0;
+            settings["ICSDB"] = icsdb.Replace("127.0.0.1,1433", "127.0.0.1,1") + ";Connect Timeout=1";
+            try
+            {
+                Assert.Equal(-3, await db.insert_into_tblSamplings(Samplings(
+                    new[] { "2026-12-10 09:20:00", "2.5", "1" }, new[] { "2026-12-10 09:30:00", "2.5", "1" },
+                    new[] { "2026-12-10 09:40:00", "2.5", "1" }), "40711"));
+            }
+            finally
+            {
+                settings["ICSDB"] = icsdb;
+            }
+            Assert.Contains("usp_tblSamplings_Insert_For_Center", ServiceTests.LogSince(before));
         }
 
         [Fact]

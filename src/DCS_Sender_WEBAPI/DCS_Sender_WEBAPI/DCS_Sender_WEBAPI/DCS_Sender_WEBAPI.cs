@@ -48,6 +48,7 @@ namespace DCS_Sender_WEBAPI
             Application.CurrentCulture = customCulture;
 
             System.Threading.Thread.CurrentThread.CurrentCulture = customCulture;
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = customCulture;
 
             WriteLogS("DCS_Sender_WEBAPI Start version " + "21.08.21");
             try
@@ -168,7 +169,6 @@ namespace DCS_Sender_WEBAPI
             try
             {
                 StreamWriter fileWriter = new StreamWriter(GetRegKey(regAdd, "SynopConfigPathAutomatic").ToString(), false);
-                cfg= cfg.Replace("rn", "\r\n");
                 fileWriter.Write(cfg);
                 fileWriter.Close();
             }
@@ -1165,11 +1165,18 @@ namespace DCS_Sender_WEBAPI
                 return null;
             
         }
-        private void tmrPolling_Tick(object sender, EventArgs e)
+        private async void tmrPolling_Tick(object sender, EventArgs e)
         {
             tmrPolling.Enabled = false;
             WriteLogS("tmrPolling_Tick");
-            SendVersions(Properties.Settings.Default.Province.ToString());
+            try
+            {
+                await SendVersions(Properties.Settings.Default.Province.ToString());
+            }
+            catch (Exception ex)
+            {
+                WriteLogS("SendVersions err " + ex.Message);
+            }
             tmrPolling.Enabled = true;
         }
 
