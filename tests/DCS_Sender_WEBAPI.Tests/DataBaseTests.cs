@@ -1,7 +1,6 @@
 using System;
 using System.Configuration;
 using System.Data;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
@@ -62,7 +61,7 @@ namespace DCS_Sender_WEBAPI.Tests
             var settings = (ApplicationSettingsBase)typeof(DataBase).Assembly
                 .GetType("DCS_Sender_WEBAPI.Properties.Settings").GetProperty("Default").GetValue(null);
             string icsdb = (string)settings["ICSDB"];
-            long before = File.Exists(ServiceTests.LogPath()) ? new FileInfo(ServiceTests.LogPath()).Length : 0;
+            long before = ServiceTests.LogLength();
             settings["ICSDB"] = icsdb.Replace("127.0.0.1,1433", "127.0.0.1,1") + ";Connect Timeout=1";
             try
             {

@@ -25,7 +25,7 @@ namespace DCS_Sender_WEBAPI.Tests
             try
             {
                 service.RunOnStart();
-                long start = new FileInfo(ServiceTests.LogPath()).Length;
+                long start = ServiceTests.LogLength();
                 service.tmrPolling.Interval = 100;
                 for (int i = 0; i < 600 && !((log.Contains("result.StatusCode") || log.Contains("SendVersions err"))
                     && service.tmrPolling.Enabled); i++)
@@ -58,7 +58,7 @@ namespace DCS_Sender_WEBAPI.Tests
             Assert.Equal("SYNOP 40754 Northern\r\nMETAR OIII", File.ReadAllText(synop));
             File.Delete(synop);
 
-            long before = new FileInfo(ServiceTests.LogPath()).Length;
+            long before = ServiceTests.LogLength();
             await service.SendVersions("1");
             log = ServiceTests.LogSince(before);
             Assert.Contains("SendVersions Successfully", log);

@@ -18,6 +18,11 @@ namespace DCS_Sender_WEBAPI.Tests
             return Path.Combine(@"c:\test\", "DCS_Sender_WEBAPI" + DateTime.Now.ToString("yyyyMMdd") + ".txt");
         }
 
+        internal static long LogLength()
+        {
+            return File.Exists(LogPath()) ? new FileInfo(LogPath()).Length : 0;
+        }
+
         internal static string LogSince(long offset)
         {
             string all = File.ReadAllText(LogPath());
@@ -27,7 +32,7 @@ namespace DCS_Sender_WEBAPI.Tests
         [Fact]
         public void StartLogsVersionAndUrlAndStartsTimer_StopLogsStop()
         {
-            long before = File.Exists(LogPath()) ? new FileInfo(LogPath()).Length : 0;
+            long before = LogLength();
             var service = new TestService();
             service.RunOnStart();
             Assert.True(service.tmrPolling.Enabled);
