@@ -55,7 +55,7 @@ namespace DCS_Sender_WEBAPI.Tests
                 db.GetStations_By_ProvinceID("1").Rows.Cast<DataRow>().Select(r => r["WMOCode"].ToString()));
             Assert.Equal(new[] { "Temperature" },
                 db.GetLastSensors("40754").Rows.Cast<DataRow>().Select(r => r["SensorAliasName"].ToString()));
-            Assert.Equal("SYNOP 40754 Northern\r\nMETAR OIII", File.ReadAllText(synop));
+            Assert.Equal("SYNOP: 40754 Northern\r\nMETAR: OIII", File.ReadAllText(synop));
             File.Delete(synop);
 
             long before = ServiceTests.LogLength();

@@ -128,7 +128,7 @@ namespace DCS_Sender_WEBAPI
 
                         if (splt[5].Contains("Comments"))
                         {
-                            string[] spltres = splt[5].Split(new char[] { ':' });
+                            string[] spltres = splt[5].Split(new char[] { ':' }, 2);
                             Comments = spltres[1].Replace("\"", "");
                         }
                         if (splt[6].Contains("DateModified"))
