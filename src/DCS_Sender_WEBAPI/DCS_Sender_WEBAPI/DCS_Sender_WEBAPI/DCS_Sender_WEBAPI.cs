@@ -1039,7 +1039,7 @@ namespace DCS_Sender_WEBAPI
 
                 client.BaseAddress = new Uri(url);
 
-                HttpResponseMessage response = await client.GetAsync(string.Format("GetRoleChanges"));
+                HttpResponseMessage response = await client.GetAsync("GetRoleChanges");
                 if (response.StatusCode == System.Net.HttpStatusCode.OK)
                 {
                     Task<string> txt = response.Content.ReadAsStringAsync();
@@ -1102,7 +1102,7 @@ namespace DCS_Sender_WEBAPI
                 {
                     client.BaseAddress = new Uri(url);
 
-                    HttpResponseMessage response = await client.GetAsync(string.Format("GetProcedureChanges"));
+                    HttpResponseMessage response = await client.GetAsync("GetProcedureChanges");
                     if (response.StatusCode == System.Net.HttpStatusCode.OK)
                     {
                         Task<string> txt = response.Content.ReadAsStringAsync();
