@@ -1195,17 +1195,13 @@ namespace DCS_Sender_WEBAPI
                 _VersionMetadata.DCSVersionTable = dtversion;
                 if (dtstation!=null)
                 {
-                    string j = "dtstation...";
-                    int i = dtstation.Rows.Count;
-                    WriteLogS(j + i.ToString());
+                    WriteLogS("dtstation..." + dtstation.Rows.Count.ToString());
 
                 }
                
                 if (dtversion != null)
                 {
-                    string j = "dtversion...";
-                    int i = dtversion.Rows.Count;
-                    WriteLogS(j + i.ToString());
+                    WriteLogS("dtversion..." + dtversion.Rows.Count.ToString());
 
                 }
 
