@@ -15,7 +15,10 @@ if [ -n "$missing" ]; then
 fi
 
 pg_lsclusters -h | while read -r version cluster port status rest; do
-  [ "$status" = online ] || pg_ctlcluster "$version" "$cluster" start
+  [ "$status" = online ] && continue
+  # A socket lock that a server no longer answers on, left in a machine's image, stops the start.
+  pg_isready -q -p "$port" || rm -f "/var/run/postgresql/.s.PGSQL.$port.lock"
+  pg_ctlcluster "$version" "$cluster" start
 done
 for i in $(seq 60); do pg_isready -q -h 127.0.0.1 && break; sleep 0.5; done
 
